@@ -58,9 +58,10 @@ namespace QZips
 
         // Reads an archive, asking for a password when it needs one.
         // quietErrors suppresses the damaged-file message (used for drops / MRU dead entries).
-        public static ArchiveModel Open(IWin32Window owner, string path, bool quietErrors = false)
+        // A known password (reading it again after a change) is tried first.
+        public static ArchiveModel Open(IWin32Window owner, string path, bool quietErrors = false, string password = null)
         {
-            string pwd = null;
+            string pwd = password;
             bool first = false;
             for (;;)
             {
@@ -129,6 +130,8 @@ namespace QZips
                         // wrong password -> retry with the message
                     }
                 }
+                // Only names that could not be listed without the password show that they are encrypted.
+                if (first) model.Props["Encrypted"] = "+";
                 return model;
             }
         }
