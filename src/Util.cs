@@ -54,9 +54,9 @@ namespace QZips
         /// </summary>
         public static string Q(string arg)
         {
-            // A non-empty argument with no space, tab or quote passes through as is; an empty one
-            // becomes "".
-            if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) return arg;
+            // A non-empty argument with no space, tab or quote (double or single, which Mono's
+            // argument parser also reads as a quote) passes through as is; an empty one becomes "".
+            if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '"', '\'' }) < 0) return arg;
             StringBuilder sb = new StringBuilder("\"");
             int slashes = 0;
             foreach (char c in arg)
