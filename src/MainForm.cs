@@ -276,19 +276,19 @@ namespace QZips
             foreach (Entry e in rows.Where(r => r.Name.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0))
             {
                 ListViewItem it = new ListViewItem(e.Name) { Tag = e };
+                string type = Native.TypeName(e.Name, e.IsDir);
                 if (!e.IsUp)
                 {
                     it.SubItems.Add(Util.Size(e.Size));
                     it.SubItems.Add(Util.Size(e.Packed));
-                    it.SubItems.Add(Native.TypeName(e.Name, e.IsDir));
+                    it.SubItems.Add(type);
                     it.SubItems.Add(e.Modified == DateTime.MinValue ? string.Empty : e.Modified.ToString("g"));
                 }
                 Bitmap ico = Native.FileIcon(e.Name, e.IsDir);
                 if (ico != null)
                 {
-                    string key = Native.TypeName(e.Name, e.IsDir);
-                    if (!list.SmallImageList.Images.ContainsKey(key)) list.SmallImageList.Images.Add(key, ico);
-                    it.ImageKey = key;
+                    if (!list.SmallImageList.Images.ContainsKey(type)) list.SmallImageList.Images.Add(type, ico);
+                    it.ImageKey = type;
                 }
                 list.Items.Add(it);
             }
