@@ -154,9 +154,9 @@ namespace QZips
 
         public static void ShellOpen(string path)
         {
-            // Shell execution opens the file with its associated application; failures are shown,
-            // not thrown.
-            try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
+            // Shell execution opens the file with its associated application (xdg-open off
+            // Windows); failures are shown, not thrown.
+            try { Process.Start(App.IsWindows ? new ProcessStartInfo(path) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", Q(path))); }
             catch (Exception ex) { Msg.Error(null, "Can't open file", ex.Message); }
         }
 

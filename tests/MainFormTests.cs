@@ -185,6 +185,11 @@ namespace QZips.Tests
         public void BrowsesFoldersFiltersByNameAndOpensAFile()
         {
             string arc = Ui.Sample7z();
+            // a recording xdg-open, first on PATH, keeps a copy of the file it is handed
+            string bin = Ui.Temp(), path = Environment.GetEnvironmentVariable("PATH");
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\ncp \"$1\" \"$(dirname \"$0\")/opened\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
             List<string> seen = WithMain(arc, m =>
             {
                 DoubleClick(m, "d");
@@ -202,10 +207,11 @@ namespace QZips.Tests
                 Ui.Find<FlatButton>(m).First(b => b.Glyph == Glyph.Up).PerformClick();
                 Assert.Equal(new[] { "d", "a.txt" }, Rows(m));
             }, Ui.Ok);
-            // the file was extracted into a temp folder of this run before it was opened
-            Assert.True(seen.All(t => t == "Can't open file"));
-            string root = Path.GetDirectoryName(Util.NewTempDir());
-            Assert.Contains(Directory.GetFiles(root, "c.txt", SearchOption.AllDirectories), p => File.ReadAllText(p) == "world");
+            Environment.SetEnvironmentVariable("PATH", path);
+            Assert.Empty(seen);
+            string opened = Path.Combine(bin, "opened");
+            for (int i = 0; i < 100 && !File.Exists(opened); i++) System.Threading.Thread.Sleep(50);
+            Assert.Equal("world", File.ReadAllText(opened));
         }
 
         // ----- actions -----
