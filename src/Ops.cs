@@ -43,9 +43,9 @@ namespace QZips
                     // The retry flag is set only when a password was actually tried, so the dialog
                     // can word a first request differently from a rejection.
                     string p = AskPassword(owner, Path.GetFileName(archive), cur != null);
-                    // Dismissing the dialog reports the last result as cancelled and leaves the
-                    // last tried password in pwd.
-                    if (p == null) { pwd = cur; rr.Cancelled = true; return rr; }
+                    // Dismissing the dialog reports the last result as cancelled and leaves pwd
+                    // as it came in.
+                    if (p == null) { rr.Cancelled = true; return rr; }
                     next = p;
                     continue;
                 }

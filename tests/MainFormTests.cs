@@ -297,6 +297,38 @@ namespace QZips.Tests
         }
 
         [Fact]
+        public void ADismissedRetryKeepsNoPasswordForTheNextAction()
+        {
+            string d = Ui.Sample();
+            string arc = Path.Combine(Ui.Temp(), "s.zip");
+            Assert.True(SevenZip.Run("a -psecret " + Util.Q(arc) + " a.txt", null, null, d).Ok);
+            string n = Path.Combine(Ui.Temp(), "n.txt");
+            File.WriteAllText(n, "new");
+            List<string> headings = new List<string>();
+            WithMain(arc, m =>
+            {
+                Ui.Button(m, "Extract").PerformClick();
+                Ui.Button(m, "Add").PerformClick();
+                Ui.Button(m, "Test").PerformClick();
+            }, f =>
+            {
+                if (f is ExtractDialog) { Ui.Find<InputBox>(f)[0].Text = Ui.Temp(); Ui.Ok(f); }
+                else if (!(f is PasswordDialog)) Ui.Pick(f, n);
+                else
+                {
+                    // only Extract's first prompt is answered, wrongly; opening and the rest are dismissed
+                    headings.Add(Ui.Find<Lbl>(f)[0].Text);
+                    Ui.Find<InputBox>(f)[0].Text = "wrong";
+                    if (headings.Count == 2) Ui.Ok(f); else Ui.No(f);
+                }
+            });
+            string ask = "This archive is protected";
+            Assert.Equal(new[] { ask, ask, "That password didn't work", ask, ask }, headings);
+            RunResult rr;
+            Assert.False(SevenZip.List(arc, null, out rr).All.Single(e => e.Path == "n.txt").Encrypted);
+        }
+
+        [Fact]
         public void DeleteAsksFirstAndRemovesOnlyWhenConfirmed()
         {
             string arc = Ui.Sample7z();
