@@ -51,10 +51,9 @@ namespace QZips
                         // Only the three known formats are accepted; anything else keeps the
                         // default "7z".
                         case "format": if (v == "7z" || v == "zip" || v == "tar") Format = v; break;
-                        // A value that fails to parse sets Level to 0 rather than keeping 5,
-                        // because TryParse writes its out argument. Overwrite, WinW and WinH
-                        // behave the same way.
-                        case "level": int.TryParse(v, out Level); break;
+                        // A level that fails to parse keeps the current one. Overwrite, WinW
+                        // and WinH become 0, which is their default.
+                        case "level": { int n; if (int.TryParse(v, out n)) Level = n; } break;
                         case "showfolder": ShowFolderAfter = v == "1"; break;
                         case "overwrite": int.TryParse(v, out Overwrite); break;
                         case "w": int.TryParse(v, out WinW); break;

@@ -64,8 +64,9 @@ namespace QZips
 
             Label("Compression level", false, 6, 9.5f, true);
             level = Add(new Segmented(new[] { "Store", "Fastest", "Fast", "Normal", "Maximum", "Ultra" }), App.S(36), 14);
-            // An unknown saved level falls back to index 0, which is "Store", not "Normal".
-            level.SelectedIndex = Math.Max(0, Array.IndexOf(Levels, Settings.Level));
+            // An unknown saved level falls back to index 3, "Normal", the default level 5.
+            int li = Array.IndexOf(Levels, Settings.Level);
+            level.SelectedIndex = li < 0 ? 3 : li;
 
             Label("Password  (optional, AES-256)", false, 6, 9.5f, true);
             // Two equal columns with a 10-unit gap between them, e.g. W = 540 and M = 20 at 100%

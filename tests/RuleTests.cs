@@ -151,9 +151,8 @@ namespace QZips.Tests
             Settings.Recent = new List<string>();
             Settings.Load();
             Assert.Equal("7z", Settings.Format);
-            Assert.Equal(0, Settings.Level);
+            Assert.Equal(5, Settings.Level);
             Assert.Empty(Settings.Recent);
-            Settings.Level = 5;
             Settings.Save();
         }
 

@@ -35,7 +35,12 @@ namespace QZips.Tests
         public void CreateDialogFromTheShellWritesTheArchive()
         {
             string d = Ui.Sample();
-            Assert.Equal(new[] { "Create archive" }, Ui.Run(() => Cli.Run(new[] { "/a", Path.Combine(d, "a.txt") }), Ui.Ok));
+            Settings.Level = 4;   // not one of the dialog's levels: it offers Normal
+            Assert.Equal(new[] { "Create archive" }, Ui.Run(() => Cli.Run(new[] { "/a", Path.Combine(d, "a.txt") }), f =>
+            {
+                Assert.Equal(3, Ui.Find<Segmented>(f)[1].SelectedIndex);
+                Ui.Ok(f);
+            }));
             Assert.Equal(new[] { "a.txt" }, Ui.Names(Path.Combine(d, "a.7z")));
         }
 
