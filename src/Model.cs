@@ -73,10 +73,10 @@ namespace QZips
             for (; i < lines.Length; i++)
             {
                 string l = lines[i];
-                // The dashed line ends the properties; if a key repeats, its first value is kept.
+                // The dashed line ends the properties; if a key repeats, its last value wins.
                 if (l.StartsWith("----------")) { i++; break; }
                 int e = l.IndexOf(" = ");
-                if (e > 0 && !m.Props.ContainsKey(l.Substring(0, e))) m.Props[l.Substring(0, e)] = l.Substring(e + 3);
+                if (e > 0) m.Props[l.Substring(0, e)] = l.Substring(e + 3);
             }
             // records are separated by blank lines, each holding "Key = Value" lines
             Dictionary<string, string> cur = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);

@@ -17,7 +17,7 @@ namespace QZips.Tests
         public void ParseBuildsTheFolderTreeAndRollsSizesUp()
         {
             ArchiveModel m = ArchiveModel.Parse("x.7z", Listing);
-            Assert.Equal("LZMA2", m.Prop("Method"));
+            Assert.Equal("Copy", m.Prop("Method"));
             Assert.Equal(new[] { "d", "a.txt" }, m.ChildrenOf("").Select(e => e.Name));
             Assert.Equal(new[] { "e" }, m.ChildrenOf("D").Select(e => e.Name));
             Entry d = m.Dirs["d"];
@@ -39,7 +39,12 @@ namespace QZips.Tests
         public void OnlySevenZipZipAndTarInOneVolumeCanBeChanged()
         {
             Assert.False(ArchiveModel.Parse("x.gz", "--\nType = gzip\n----------\n").CanModify);
-            Assert.False(ArchiveModel.Parse("x.7z.001", "--\nType = 7z\nVolumes = 2\n----------\n").CanModify);
+            // a split archive lists the Split block first; the 7z block after it wins, but Volumes stays
+            ArchiveModel split = ArchiveModel.Parse("x.7z.001",
+                "--\nType = Split\nPhysical Size = 100\nVolumes = 3\n----\nSize = 250\n--\nType = 7z\nPhysical Size = 250\n----------\n");
+            Assert.Equal("7z", split.Type);
+            Assert.Equal(250, split.PhysicalSize);
+            Assert.False(split.CanModify);
             Assert.True(ArchiveModel.Parse("x.zip", "--\nType = zip\nVolumes = 1\n----------\n").CanModify);
         }
 
