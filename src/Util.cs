@@ -82,9 +82,9 @@ namespace QZips
             name = Regex.Replace(name, @"\.part\d+\.rar$", string.Empty, RegexOptions.IgnoreCase);
             name = Regex.Replace(name, @"\.(7z|zip|rar|tar)\.\d{3}$", string.Empty, RegexOptions.IgnoreCase);
             name = Regex.Replace(name, @"\.tar\.(gz|bz2|xz|zst|lz)$", string.Empty, RegexOptions.IgnoreCase);
-            // If no pattern matched, or what remains still has an extension, one more extension is
-            // dropped, so "x.zip" gives "x".
-            if (name == Path.GetFileName(archivePath) || Path.HasExtension(name))
+            // Only if no pattern matched is one more extension dropped, so "x.zip" gives "x" and
+            // "x.2024.tar.gz" gives "x.2024".
+            if (name == Path.GetFileName(archivePath))
                 name = Path.GetFileNameWithoutExtension(name);
             // A name that is all extension, such as ".7z", falls back to "archive".
             return name.Length == 0 ? "archive" : name;

@@ -49,9 +49,9 @@ namespace QZips.Tests
         }
 
         [Theory]
-        [InlineData("/a/x.part1.rar", "x")]
-        [InlineData("/a/x.7z.001", "x")]
-        [InlineData("/a/x.tar.gz", "x")]
+        [InlineData("/a/x.y.part1.rar", "x.y")]
+        [InlineData("/a/x.y.7z.001", "x.y")]
+        [InlineData("/a/x.y.tar.gz", "x.y")]
         [InlineData("/a/x.y.zip", "x.y")]
         [InlineData("/a/.7z", "archive")]
         public void BaseNameDropsArchiveSuffixes(string path, string name)
