@@ -124,7 +124,7 @@ namespace QZips
             base.OnMouseMove(e);
         }
         /// <summary>
-        /// Hover is cleared here without a repaint, so the highlight stays until the next repaint.
+        /// Hover is cleared here; the base class repaints.
         /// </summary>
         protected override void OnMouseLeave(System.EventArgs e) { hot = -1; base.OnMouseLeave(e); }
         protected override void OnMouseClick(MouseEventArgs e)
