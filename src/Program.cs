@@ -112,10 +112,10 @@ namespace QZips
                 Msg.Error(null, "Something went wrong", e.Exception.Message);
             };
 
-            // An argument starting with "/" selects command-line mode, which returns the CLI exit
-            // code without showing the main window. Any other first argument is opened as an
-            // archive.
-            if (args.Length > 0 && args[0].StartsWith("/"))
+            // An argument starting with "/" that is not an existing file (off Windows an absolute
+            // path starts with "/" too) selects command-line mode, which returns the CLI exit code
+            // without showing the main window. Any other first argument is opened as an archive.
+            if (args.Length > 0 && args[0].StartsWith("/") && !File.Exists(args[0]))
             {
                 int code = Cli.Run(args);
                 // Temp cleanup runs after both the CLI and the GUI paths.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -137,6 +138,30 @@ namespace QZips.Tests
                 Drop(m, new[] { arc }, 0);
                 Assert.Equal(new[] { "d", "a.txt" }, Rows(m));
             }, Ui.Ok);
+        }
+
+        [Fact]
+        public void AnAbsolutePathGivenToTheProgramOpensInTheWindow()
+        {
+            string arc = Ui.Sample7z();   // off Windows it starts with "/", as the commands do
+            string[] rows = null;
+            int code = -1, ticks = 0;
+            using (Timer t = new Timer { Interval = 50 })
+            {
+                t.Tick += delegate
+                {
+                    MainForm m = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
+                    if (m == null || (Rows(m).Length == 0 && ++ticks < 100)) return;
+                    t.Stop();
+                    rows = Rows(m);
+                    m.Close();
+                };
+                t.Start();
+                code = (int)typeof(App).Assembly.GetType("QZips.Program")
+                    .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { arc } });
+            }
+            Assert.Equal(0, code);
+            Assert.Equal(new[] { "d", "a.txt" }, rows);
         }
 
         [Fact]
