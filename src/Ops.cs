@@ -349,12 +349,13 @@ namespace QZips
                     pf.Phase("Step 2 of 2  ·  Packing " + Path.GetFileName(output));
                     return SevenZip.Run(BuildCreateArgs(o, list), pf.Report, () => pf.Cancelled, tmp);
                 });
+                try { Directory.Delete(Path.GetDirectoryName(list), true); } catch { }
                 if (rr.PasswordError && !rr.Cancelled)
                 {
                     // A password error in either step asks again and reruns both steps; dismissing
-                    // ends the conversion.
+                    // ends the conversion and removes the temp copy.
                     pwd = AskPassword(owner, Path.GetFileName(m.FilePath), cur != null);
-                    if (pwd == null) return false;
+                    if (pwd == null) { try { Directory.Delete(tmp, true); } catch { } return false; }
                     continue;
                 }
                 break;
