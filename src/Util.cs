@@ -165,8 +165,10 @@ namespace QZips
             try
             {
                 if (File.Exists(p)) return new FileInfo(p).Length;
+                // Each entry is sized on its own, so one unreadable or vanished entry counts as 0
+                // and not the whole folder.
                 if (Directory.Exists(p))
-                    return new DirectoryInfo(p).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
+                    return Directory.EnumerateFileSystemEntries(p).Sum(e => PathSize(e));
             }
             catch { }
             return 0;
