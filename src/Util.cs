@@ -311,6 +311,7 @@ namespace QZips
             // Readers get at most 3 s each, so output may be incomplete if one is stuck.
             to.Join(3000); te.Join(3000);
             int code = 2; try { code = p.ExitCode; } catch { }
+            p.Dispose();
             // A killed run always reports 255 and Cancelled, whatever the process returned.
             return new RunResult { ExitCode = killed ? 255 : code, Out = outSb.ToString(), Err = err.ToString(), Cancelled = killed };
         }
