@@ -48,12 +48,12 @@ namespace QZips
         {
             try
             {
-                // The decoded source bitmap is cached; each call returns a new resampled bitmap
-                // that the caller owns.
+                // The decoded source bitmap is cached as a copy, which does not need the disposed
+                // resource stream; each call returns a new resampled bitmap that the caller owns.
                 if (logoSrc == null)
                 {
                     using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("QZips.logo"))
-                        if (s != null) logoSrc = new Bitmap(s);
+                        if (s != null) using (Bitmap read = new Bitmap(s)) logoSrc = new Bitmap(read);
                 }
                 if (logoSrc == null) return null;
                 // resample to the requested size
