@@ -79,6 +79,7 @@ namespace QZips
                     // Creating a font with a name that is not installed does not throw, so the
                     // resolved name is compared to detect the substitution.
                     if (f.Name == "Segoe UI Semibold") return f;
+                    f.Dispose();
                 }
                 catch { }
             return UiFont(size, FontStyle.Bold);
