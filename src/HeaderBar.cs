@@ -1,5 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace QZips
@@ -98,20 +102,19 @@ namespace QZips
     /// </summary>
     internal class RecentList : PaintControl
     {
-        public System.Collections.Generic.List<string> Items = new System.Collections.Generic.List<string>();
-        public event System.Action<string> Picked;
+        public List<string> Items = new List<string>();
+        public event Action<string> Picked;
         private int hot = -1;
 
         public RecentList() { Cursor = Cursors.Hand; }
 
         private int RowH { get { return App.S(46); } }
 
-        public void SetItems(System.Collections.Generic.IEnumerable<string> items)
+        public void SetItems(IEnumerable<string> items)
         {
-            Items = System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Take(System.Linq.Enumerable.Where(items, System.IO.File.Exists), 5));
+            Items = items.Where(File.Exists).Take(5).ToList();
             // Empty, the control still keeps one row's height so the placeholder text has room.
-            Height = System.Math.Max(App.S(46), Items.Count * RowH + App.S(2));
+            Height = Math.Max(App.S(46), Items.Count * RowH + App.S(2));
             Invalidate();
         }
 
@@ -126,7 +129,7 @@ namespace QZips
         /// <summary>
         /// Hover is cleared here; the base class repaints.
         /// </summary>
-        protected override void OnMouseLeave(System.EventArgs e) { hot = -1; base.OnMouseLeave(e); }
+        protected override void OnMouseLeave(EventArgs e) { hot = -1; base.OnMouseLeave(e); }
         protected override void OnMouseClick(MouseEventArgs e)
         {
             int i = e.Y / RowH;
@@ -158,13 +161,13 @@ namespace QZips
                     if (ico != null) g.DrawImage(ico, x, row.Y + (row.Height - ico.Height) / 2, ico.Width, ico.Height);
                     else Draw.GlyphText(g, Glyph.Package, 11f, new Rectangle(x - App.S(2), row.Y, App.S(20), row.Height), Theme.Accent);
                     int tx = x + App.S(30);
-                    Draw.Text(g, System.IO.Path.GetFileName(Items[i]), name,
+                    Draw.Text(g, Path.GetFileName(Items[i]), name,
                         new Rectangle(tx, row.Y + App.S(4), Width - tx - App.S(120), App.S(20)), Theme.Text, TextFormatFlags.EndEllipsis);
-                    Draw.Text(g, System.IO.Path.GetDirectoryName(Items[i]), path,
+                    Draw.Text(g, Path.GetDirectoryName(Items[i]), path,
                         new Rectangle(tx, row.Y + App.S(22), Width - tx - App.S(120), App.S(18)), Theme.SubText, TextFormatFlags.PathEllipsis);
                     long sz = 0;
                     // The file can vanish or be locked after it was listed; size then shows as 0.
-                    try { sz = new System.IO.FileInfo(Items[i]).Length; } catch { }
+                    try { sz = new FileInfo(Items[i]).Length; } catch { }
                     Draw.Text(g, Util.Size(sz), path, new Rectangle(Width - App.S(110), row.Y, App.S(96), row.Height),
                         Theme.SubText, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
                 }

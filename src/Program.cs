@@ -59,7 +59,7 @@ namespace QZips
                 // resample to the requested size
                 Bitmap b = logoSrc;
                 Bitmap dst = new Bitmap(size, size);
-                using (System.Drawing.Graphics dg = System.Drawing.Graphics.FromImage(dst))
+                using (Graphics dg = Graphics.FromImage(dst))
                 { dg.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                   dg.DrawImage(b, 0, 0, size, size); }
                 return dst;

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Text;
+using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -61,9 +65,9 @@ namespace QZips
         {
             try
             {
-                using (System.Drawing.Text.InstalledFontCollection ifc = new System.Drawing.Text.InstalledFontCollection())
+                using (InstalledFontCollection ifc = new InstalledFontCollection())
                 {
-                    var names = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ifc.Families, delegate(System.Drawing.FontFamily f) { return f.Name; }));
+                    var names = ifc.Families.Select(f => f.Name).ToList();
                     if (names.Contains("Segoe Fluent Icons")) FontName = "Segoe Fluent Icons";
                     else if (names.Contains("Segoe MDL2 Assets")) FontName = "Segoe MDL2 Assets";
                 }
@@ -135,10 +139,10 @@ namespace QZips
             try { SetWindowTheme(c.Handle, dark ? "DarkMode_Explorer" : "Explorer", null); } catch { }
         }
 
-        private static readonly System.Collections.Generic.Dictionary<string, Bitmap> iconCache = new System.Collections.Generic.Dictionary<string, Bitmap>();
-        private static readonly System.Collections.Generic.Dictionary<string, string> typeCache = new System.Collections.Generic.Dictionary<string, string>();
+        private static readonly Dictionary<string, Bitmap> iconCache = new Dictionary<string, Bitmap>();
+        private static readonly Dictionary<string, string> typeCache = new Dictionary<string, string>();
 
-        private static string Key(string name, bool dir) { if (dir) return "<dir>"; string e = System.IO.Path.GetExtension(name).ToLowerInvariant(); return (e == ".exe" || e == ".ico" || e == ".lnk") ? e : (e.Length == 0 ? "<none>" : e); }
+        private static string Key(string name, bool dir) { if (dir) return "<dir>"; string e = Path.GetExtension(name).ToLowerInvariant(); return (e == ".exe" || e == ".ico" || e == ".lnk") ? e : (e.Length == 0 ? "<none>" : e); }
 
         // the shell's own associated 16px icon for a file name or folder
         public static Bitmap FileIcon(string name, bool dir)
@@ -152,7 +156,7 @@ namespace QZips
                 SHFILEINFO info = new SHFILEINFO();
                 // The use-file-attributes flag lets the shell answer from the extension alone, so
                 // the file need not exist.
-                IntPtr r = SHGetFileInfo(dir ? "folder" : "file" + System.IO.Path.GetExtension(name),
+                IntPtr r = SHGetFileInfo(dir ? "folder" : "file" + Path.GetExtension(name),
                     dir ? 0x10u : 0x80u, ref info, (uint)Marshal.SizeOf(info), 0x111u); // SHGFI_ICON | SHGFI_SMALLICON | SHGFI_USEFILEATTRIBUTES
                 if (r != IntPtr.Zero && info.hIcon != IntPtr.Zero)
                 {
@@ -181,14 +185,14 @@ namespace QZips
                 try
                 {
                     SHFILEINFO info = new SHFILEINFO();
-                    SHGetFileInfo("file" + System.IO.Path.GetExtension(name), 0x80, ref info,
+                    SHGetFileInfo("file" + Path.GetExtension(name), 0x80, ref info,
                         (uint)Marshal.SizeOf(info), 0x10 | 0x400); // SHGFI_USEFILEATTRIBUTES | SHGFI_TYPENAME
                     cached = info.szTypeName;
                 }
                 catch { }
             if (string.IsNullOrEmpty(cached))
             {
-                string ext = System.IO.Path.GetExtension(name).TrimStart('.').ToUpperInvariant();
+                string ext = Path.GetExtension(name).TrimStart('.').ToUpperInvariant();
                 // When the shell gives no type name, the label is built from the extension
                 // instead: "photo.jpg" becomes "JPG File".
                 cached = ext.Length > 0 ? ext + " File" : "File";

@@ -439,7 +439,7 @@ namespace QZips
             // is 0 when the total size is 0. For example, 30 MB packed from 100 MB gives 0.70.
             double saved = m.TotalSize > 0 ? Math.Max(0, 1d - (double)packed / m.TotalSize) : 0;
 
-            var rows = new System.Collections.Generic.List<KeyValuePair<string, string>>
+            var rows = new List<KeyValuePair<string, string>>
             {
                 new KeyValuePair<string, string>("Format", m.Type.ToUpperInvariant()),
                 new KeyValuePair<string, string>("Archive size", Util.Size(packed)),
