@@ -57,11 +57,10 @@ namespace QZips
                 }
                 if (logoSrc == null) return null;
                 // resample to the requested size
-                Bitmap b = logoSrc;
                 Bitmap dst = new Bitmap(size, size);
                 using (Graphics dg = Graphics.FromImage(dst))
                 { dg.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                  dg.DrawImage(b, 0, 0, size, size); }
+                  dg.DrawImage(logoSrc, 0, 0, size, size); }
                 return dst;
             }
             catch { return null; }
