@@ -114,7 +114,7 @@ namespace QZips
         {
             Items = items.Where(File.Exists).Take(5).ToList();
             // Empty, the control still keeps one row's height so the placeholder text has room.
-            Height = Math.Max(App.S(46), Items.Count * RowH + App.S(2));
+            Height = Math.Max(RowH, Items.Count * RowH + App.S(2));
             Invalidate();
         }
 
