@@ -62,7 +62,7 @@ namespace QZips
         public static ArchiveModel Open(IWin32Window owner, string path, bool quietErrors = false, string password = null)
         {
             string pwd = password;
-            bool first = false;
+            bool asked = false;
             for (;;)
             {
                 ArchiveModel model = null;
@@ -83,9 +83,9 @@ namespace QZips
                 if (rr != null && rr.PasswordError && (model == null || model.All.Count == 0))
                 {
                     // header-encrypted: no password was supplied, or it was wrong
-                    pwd = AskPassword(owner, Path.GetFileName(path), first);
+                    pwd = AskPassword(owner, Path.GetFileName(path), asked);
                     // After the first prompt every later one is shown as a retry.
-                    first = true;
+                    asked = true;
                     if (pwd == null) return null;
                     continue;
                 }
@@ -131,7 +131,7 @@ namespace QZips
                     }
                 }
                 // Only names that could not be listed without the password show that they are encrypted.
-                if (first) model.Props["Encrypted"] = "+";
+                if (asked) model.Props["Encrypted"] = "+";
                 return model;
             }
         }
@@ -279,11 +279,11 @@ namespace QZips
         {
             // Trailing slashes are stripped so a folder path gives its own name instead of an
             // empty one.
-            string first1 = items[0].TrimEnd('\\', '/');
-            string parent = Path.GetDirectoryName(first1) ?? "";
+            string first = items[0].TrimEnd('\\', '/');
+            string parent = Path.GetDirectoryName(first) ?? "";
             string baseName;
             if (items.Length == 1)
-                baseName = Directory.Exists(first1) ? Path.GetFileName(first1) : Path.GetFileNameWithoutExtension(first1);
+                baseName = Directory.Exists(first) ? Path.GetFileName(first) : Path.GetFileNameWithoutExtension(first);
             else
                 baseName = Path.GetFileName(parent.TrimEnd('\\', '/'));
             // A drive root gives no name, so "Archive" is used, e.g. items in C:\ become
