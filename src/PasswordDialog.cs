@@ -7,10 +7,10 @@ namespace QZips
     /// <summary>Prompt for an archive password when none is given.</summary>
     class PasswordDialog : ThemedForm
     {
+        readonly InputBox box;
         /// <summary>
         /// The retry flag only changes the wording.
         /// </summary>
-        readonly InputBox box;
         public PasswordDialog(string archiveName, bool retry)
             : base("Password required", 440)
         {
