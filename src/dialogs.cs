@@ -505,7 +505,7 @@ namespace QZips
             Body.Controls.Add(logo);
             int tx = M + App.S(90);
             var name = new Lbl("Q-ZIPS", false, 18f, true) { Location = new Point(tx, Y), Size = new Size(W - tx - M, App.S(38)) };
-            var ver = new Lbl("Version 1.0.0  ·  A MELVORIO product", true, 9.5f, false) { Location = new Point(tx, Y + App.S(40)), Size = new Size(W - tx - M, App.S(24)) };
+            var ver = new Lbl("Version " + App.Version + "  ·  A MELVORIO product", true, 9.5f, false) { Location = new Point(tx, Y + App.S(40)), Size = new Size(W - tx - M, App.S(24)) };
             Body.Controls.Add(name); Body.Controls.Add(ver);
             Y += App.S(96);
 
